@@ -1,0 +1,4 @@
+namespace VistaDBReader
+{
+    public delegate void ThreadCallBack(int process, string text);
+}
