@@ -133,7 +133,7 @@ namespace FTMFileMigrationUtility
         /// <summary>
         /// Поменять статус задач и задать новый идентификатор проекта
         /// </summary>
-        private void UpdateTaskData()
+        protected void UpdateTaskData()
         {
             IVistaDBTable tbl = _db.OpenTable("Task", true, false);
             tbl.ResetFilter();

@@ -9,7 +9,7 @@ namespace FTMFileMigrationUtility
 
     internal enum ThreadTask
     {
-        LoadData,
+        LoadStructure,
         Migrate,
         Unzipping,
         Zipping
