@@ -155,26 +155,23 @@ namespace FTMFileMigrationUtility
 
         private void btnBrowseSource_Click(object sender, EventArgs e)
         {
-            using (OpenFileDialog dialog = new OpenFileDialog())
-            {
-                dialog.Filter = ArchiveFilter;
-                dialog.FileName = txtSource.Text;
-                if (dialog.ShowDialog(this) == DialogResult.OK)
-                {
-                    txtSource.Text = dialog.FileName;
-                }
-            }
+            Browse(new OpenFileDialog(), txtSource);
         }
 
         private void btnBrowseDestination_Click(object sender, EventArgs e)
         {
-            using (SaveFileDialog dialog = new SaveFileDialog())
+            Browse(new SaveFileDialog(), txtDestination);
+        }
+
+        private void Browse(FileDialog dialog, TextBox box)
+        {
+            using (dialog)
             {
                 dialog.Filter = ArchiveFilter;
-                dialog.FileName = txtDestination.Text;
+                dialog.FileName = box.Text;
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    txtDestination.Text = dialog.FileName;
+                    box.Text = dialog.FileName;
                 }
             }
         }

@@ -13,7 +13,6 @@ namespace VistaDBReader
         public VistaDB30TableReader(IVistaDBDatabase db, string tableName)
         {
             _table = db.OpenTable(tableName, true, false);
-            _table.First();
         }
 
         #region IMigrationTableReader members
