@@ -370,6 +370,7 @@ namespace FTMFileMigrationUtility
             {
                 addMessage(ex.Message);
                 progressStatus("Migration failed");
+                throw;
             }
             finally
             {

@@ -136,6 +136,7 @@ namespace FTMFileMigrationUtility
                     while (retry && !abort)
                     {
                         retry = false;
+                        int filesDone = extractedFiles.Count + failedFiles.Count;
                         using (ZipInputStream s = new ZipInputStream(File.OpenRead(SourceArchive)))
                         {
                             bool dataIsExtracted = false;
@@ -236,7 +237,8 @@ namespace FTMFileMigrationUtility
                             }
                             catch
                             {
-                                retry = true;
+                                // reopening helps only if this pass got further than the last one
+                                retry = extractedFiles.Count + failedFiles.Count > filesDone;
                                 badFiles++;
                             }
                         }
@@ -352,7 +354,7 @@ namespace FTMFileMigrationUtility
 
             if (abort)
             {
-                File.Delete(DestDataFileName);
+                File.Delete(DestArchive);
             }
             else
             {
@@ -405,6 +407,7 @@ namespace FTMFileMigrationUtility
             }
             catch
             {
+                throw;
             }
         }
 

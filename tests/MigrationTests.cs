@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FTMFileMigrationUtility;
 using ICSharpCode.SharpZipLib.Zip;
 using VDB3DBStructure;
@@ -167,18 +168,23 @@ namespace FTMFileMigrationUtility.Tests
                 new object[] { "Task", 2, "Visit archive", "Travel", 2, 2 },
                 new object[] { "Person", 1, 10 },
                 new object[] { "Person", 2, 20 },
-                new object[] { "MediaFile", 1, "~\\photo.jpg" });
+                new object[] { "MediaFile", 1, "~\\photo.jpg" },
+                new object[] { "MediaFile", 2, Path.Combine(folder, "other", "photo.jpg") });
             string photo = Path.Combine(folder, "photo.jpg");
             File.WriteAllText(photo, "a photo");
+            Directory.CreateDirectory(Path.Combine(folder, "other"));
+            File.WriteAllText(Path.Combine(folder, "other", "photo.jpg"), "another photo");
             string source = Zip("Family.zip", "Family.ftm", database, "Family Media/photo.jpg", photo);
 
             Migrate(source, Path.Combine(folder, "Out.ftmd"), MigrationType.WinToMac, FTMVersion.Mac1);
 
             Assert.DoesNotContain(callbacks, c => c.StartsWith("-1"));
             string result = Path.Combine(folder, "result");
-            Assert.Equal(new[] { "Out.ftmm", "Out Media/photo.jpg" }, Unzip(Path.Combine(folder, "Out.ftmd"), result));
+            Assert.Equal(new[] { "Out.ftmm", "Out Media/photo.jpg", "Out Media/photo_1.jpg" }, Unzip(Path.Combine(folder, "Out.ftmd"), result));
             Assert.Equal("a photo", File.ReadAllText(Path.Combine(result, "Out Media/photo.jpg")));
+            Assert.Equal("another photo", File.ReadAllText(Path.Combine(result, "Out Media/photo_1.jpg")));
             VistaDB30Reader reader = Open(Path.Combine(result, "Out.ftmm"));
+            Assert.Equal(new[] { "~\\photo.jpg", "~\\photo_1.jpg" }, Rows(reader.DB, "MediaFile", null).Select(r => r[1]));
             Assert.Equal(2, Rows(reader.DB, "Person", null).Count);
             Assert.Equal(new object[] { 2, 0 }, Rows(reader.DB, "Task", null).Select(r => r[4]));
             Assert.NotEqual("project-1", Setting(reader.DB, "ProjectID"));
@@ -207,7 +213,7 @@ namespace FTMFileMigrationUtility.Tests
         }
 
         [Fact]
-        public void ErrorsStopTheMigration()
+        public void ErrorsAndCancelStopTheMigration()
         {
             string database = CreateDatabase("Old.ftm", new object[] { "Setting", 1, "FileVersion", "1999" });
             Migrate(Zip("Old.zip", "Old.ftm", database), Path.Combine(folder, "Old.ftmd"), MigrationType.WinToMac, FTMVersion.Mac1);
@@ -220,6 +226,35 @@ namespace FTMFileMigrationUtility.Tests
             Migrate(notZip, Path.Combine(folder, "NotZip.ftmd"), MigrationType.WinToMac, FTMVersion.Mac1);
             Assert.StartsWith("-1 ", callbacks.Last());
             Assert.Contains(callbacks, c => c.Contains("FTM archive may be corrupted"));
+
+            callbacks.Clear();
+            database = CreateDatabase("Odd.ftmm", new object[] { "Setting", 1, "FileVersion", "Mac9" });
+            Migrate(Zip("Odd.ftmd", "Odd.ftmm", database), Path.Combine(folder, "Odd.zip"), MigrationType.MacToWin, FTMVersion.FTM2010);
+            Assert.StartsWith("-1 Unknown file version: Mac9", callbacks.Last());
+            Assert.False(File.Exists(Path.Combine(folder, "Odd.zip")));
+
+            Zipper cancelled = new Zipper(notZip, Path.Combine(folder, "Cancelled.ftmd"), MigrationType.WinToMac, FTMVersion.Mac1);
+            cancelled.DestDataFileName = database;
+            cancelled.abort = true;
+            Run(null, cancelled, ThreadTask.Zipping);
+            cancelled.Cleanup();
+            Assert.False(File.Exists(Path.Combine(folder, "Cancelled.ftmd")));
+        }
+
+        [Fact]
+        public void ExtractionEndsWhenAnEntryCannotBeWritten()
+        {
+            string database = CreateDatabase("Clash.ftm", new object[] { "Setting", 1, "FileVersion", FTMVersionHelper.FTM2010FileVersion });
+            Zipper zipper = new Zipper(Zip("Clash.zip", "Clash.ftm", database, "Pictures", database, "Pictures/photo.jpg", database),
+                Path.Combine(folder, "Clash.ftmd"), MigrationType.WinToMac, FTMVersion.Mac1);
+            Thread unzipping = new Thread(delegate() { Run(null, zipper, ThreadTask.Unzipping); });
+            unzipping.Start();
+            bool ended = unzipping.Join(10000);
+            zipper.abort = true;
+            unzipping.Join();
+            zipper.Cleanup();
+            Assert.True(ended);
+            Assert.Equal("100 Ready", callbacks.Last());
         }
 
         [Fact]

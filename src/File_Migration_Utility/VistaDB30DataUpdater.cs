@@ -567,8 +567,7 @@ namespace FTMFileMigrationUtility
                                 number++;
                                 targetFile = Path.Combine(targetMediaDirectoryName, Path.GetFileNameWithoutExtension(mediaFileName) + PREFIX + number + ext);
 
-                                sourceFile = mediaFileName;
-                                tblFiles.PutString(mediaFilesMediaFileNameIDx, "~\\" + Path.GetFileName(mediaFileName));
+                                tblFiles.PutString(mediaFilesMediaFileNameIDx, "~\\" + Path.GetFileName(targetFile));
                                 tblFiles.Post();
                             } while (encodeTable.ContainsKey(targetFile));
                         }
