@@ -12,7 +12,7 @@ namespace FTMFileMigrationUtility
     class DataMigrationEngine
     {
         #region Constants
-        private const int LootCurveMaxValue = 2;
+        private const int ProgressStepPercent = 2;
         #endregion
 
         #region Privates
@@ -43,10 +43,10 @@ namespace FTMFileMigrationUtility
 		}
 		#endregion
 
-		public DataMigrationEngine(string sourceFile, int cypherType, string destFile, MigrationType mt, FTMVersion destVersion, bool includeMedia)
+		public DataMigrationEngine(string sourceFile, int cipherType, string destFile, MigrationType mt, FTMVersion destVersion, bool includeMedia)
         {
             this.sourceFile = sourceFile;
-            this.cipherType = cypherType;
+            this.cipherType = cipherType;
             this.destFile = destFile;
             destinationLcid = CultureInfo.CurrentCulture.LCID;
             migrationType = mt;
@@ -172,7 +172,7 @@ namespace FTMFileMigrationUtility
                     totalSrcTableRows += srcTableRowCount[i];
                 }
 
-                long migrationCurveMaxValue = ((totalSrcTableRows * 2) / 100);
+                long progressStep = ((totalSrcTableRows * ProgressStepPercent) / 100);
 
                 if (File.Exists(destFile))
                 {
@@ -274,7 +274,7 @@ namespace FTMFileMigrationUtility
                                     return;
                                 }
 
-                                rowsInserted[i] = CopyRecords(totalSrcTableRows, ref srcRowCount, migrationCurveMaxValue, progressBar, addMessage, src, destinationTable, i);
+                                rowsInserted[i] = CopyRecords(totalSrcTableRows, ref srcRowCount, progressStep, progressBar, addMessage, src, destinationTable, i);
                                 addMessage(string.Format("Inserted {0} rows.", rowsInserted[i].ToString()));
                                 if (abort)
                                 {
@@ -379,7 +379,7 @@ namespace FTMFileMigrationUtility
             progressStatus("Migration complete");
         }
 
-        private long CopyRecords(long destCurveMax, ref long copiedRowCount, long sourceCurveMax, ProgressBarDelegate progresBar, AddMessageDelegate addMessage, IMigrationDatabaseReader src, IMigrationTableReader dest, int tableIndex)
+        private long CopyRecords(long totalRowCount, ref long copiedRowCount, long progressStep, ProgressBarDelegate progressBar, AddMessageDelegate addMessage, IMigrationDatabaseReader src, IMigrationTableReader dest, int tableIndex)
         {
             string tableName;
             tableName = srcDatabaseStructure[tableIndex].TableName;
@@ -401,9 +401,9 @@ namespace FTMFileMigrationUtility
                     copiedRowCount = copiedRowCount + 1;
                     if (copiedRowCount > 0)
                     {
-                        if ((copiedRowCount % (sourceCurveMax == 0 ? 1 : sourceCurveMax)) == 0)
+                        if ((copiedRowCount % (progressStep == 0 ? 1 : progressStep)) == 0)
                         {
-                            progresBar((int)((100 * copiedRowCount) / (destCurveMax == 0 ? 1 : destCurveMax)));
+                            progressBar((int)((100 * copiedRowCount) / (totalRowCount == 0 ? 1 : totalRowCount)));
                             if (abort)
                             {
                                 break;

@@ -103,10 +103,10 @@ namespace FTMFileMigrationUtility
             try
             {
                 CalculateSourceSizes(SourceArchive);
-                long autoFreeSpace = Convert.ToInt64(AvailableDiskSpace(TempDirectory));
-                if (autoFreeSpace <= 0 || autoFreeSpace < sourceUncompressedDataSize)
+                long tempFreeSpace = Convert.ToInt64(AvailableDiskSpace(TempDirectory));
+                if (tempFreeSpace <= 0 || tempFreeSpace < sourceUncompressedDataSize)
                 {
-                    addMessage("Archive size: " + sourceUncompressedDataSize + "; Temp disk space: " + autoFreeSpace);
+                    addMessage("Archive size: " + sourceUncompressedDataSize + "; Temp disk space: " + tempFreeSpace);
                     throw new Exception("Not enough disk space in temp folder to extract FTM archive for migration.");
                 }
 

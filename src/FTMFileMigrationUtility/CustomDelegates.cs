@@ -5,7 +5,7 @@ namespace FTMFileMigrationUtility
 	public delegate void ShowProcessDelegate(int value);
 	public delegate void ShowStatusDelegate(string status);    
     public delegate void UpdateButtonsDelegate(bool isFinished);
-    public delegate void SetButtonProperyDelegate(Button button, bool enabled);
+    public delegate void SetButtonPropertyDelegate(Button button, bool enabled);
     public delegate void AddTextDelegate(string txt);
     public delegate void AddObjectToListViewDelegate();
 }

@@ -264,7 +264,7 @@ namespace FTMFileMigrationUtility
             //но из-за того что мы не можем иметь 2 подключения к одной и той же
             //БД одновременно, то мы размещаем эту функциональность в коде конвертера 
             //Update MasterSource table
-            UpdateTypeTablePersonLivingInfo();
+            UpdateMasterSourceTable();
 
             //////////////////////////////////////////////
             //Update Place table
@@ -440,7 +440,7 @@ namespace FTMFileMigrationUtility
         /// </summary>
         /// <returns>True если созданы данные (т.е. этот файл создан v3.1.0.1 и выше),
         /// иначе false</returns>
-        private bool UpdateTypeTablePersonLivingInfo()
+        private bool UpdateMasterSourceTable()
         {
             bool createdData = false;
             //проверить новую таблицу на отсутствие создание нового набора данных 
