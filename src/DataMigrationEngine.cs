@@ -134,7 +134,6 @@ namespace FTMFileMigrationUtility
             }
 
             long totalSrcTableRows = 0;
-            long totalRowsInserted = 0;
             long srcRowCount = 0;
             IMigrationTableReader destinationTable;
             long[] rowsInserted = new long[destDatabaseStructure == null ? 0 : destDatabaseStructure.TableCount];
@@ -166,8 +165,7 @@ namespace FTMFileMigrationUtility
                 progressStatus("Reading source structure...");
                 for (int i = 0, cnt = destDatabaseStructure.TableCount; i < cnt; i++)
                 {
-                    string tableName = string.Empty;
-                    tableName = srcDatabaseStructure[i].TableName;
+                    string tableName = srcDatabaseStructure[i].TableName;
                     srcTableRowCount[i] = src.GetTableRowCount(tableName);
                     totalSrcTableRows += srcTableRowCount[i];
                 }
@@ -222,7 +220,7 @@ namespace FTMFileMigrationUtility
                 IMigrationDataUpdater dstUpdater;
                     if (migrationType == MigrationType.MacToWin)
                 {
-                   VistaDB20.DataReader.VistaDB20Reader reader = new VistaDB20.DataReader.VistaDB20Reader(destFile, cipherType, (VistaDB20.DataReader.ThreadCallBack) null);
+                   VistaDB20.DataReader.VistaDB20Reader reader = new VistaDB20.DataReader.VistaDB20Reader(destFile, cipherType, null);
                     dst = reader;
                     dst.OpenDatabase();
                     VistaDB20.DataReader.VistaDB20DataUpdater updater = new VistaDB20.DataReader.VistaDB20DataUpdater(reader); 
@@ -230,7 +228,7 @@ namespace FTMFileMigrationUtility
                 }
                 else
                 {
-                    VistaDBReader.VistaDB30Reader reader = new VistaDBReader.VistaDB30Reader(destFile, (VistaDBReader.ThreadCallBack) null);
+                    VistaDBReader.VistaDB30Reader reader = new VistaDBReader.VistaDB30Reader(destFile, null);
                     dst = reader;
                     dst.OpenDatabase();
                     VistaDB30DataUpdater updater = new VistaDB30DataUpdater(reader);
@@ -381,8 +379,7 @@ namespace FTMFileMigrationUtility
 
         private long CopyRecords(long totalRowCount, ref long copiedRowCount, long progressStep, ProgressBarDelegate progressBar, AddMessageDelegate addMessage, IMigrationDatabaseReader src, IMigrationTableReader dest, int tableIndex)
         {
-            string tableName;
-            tableName = srcDatabaseStructure[tableIndex].TableName;
+            string tableName = srcDatabaseStructure[tableIndex].TableName;
             IMigrationTableReader sourceTable = src.OpenTable(tableName);
             object[] recordData = null;
             long rowCount = 0;

@@ -67,8 +67,7 @@ namespace FTMFileMigrationUtility
         /// <param name="callback">Обработчик процесса оптимизации (прогрессбар)</param>
         public void PackDatabase(string fileName, string password, VDB3DBStructure.PackingCallBack callback)
         {
-            IVistaDBEngine eng;
-            eng = VistaDB.DDA.VistaDBEngine.Connections.OpenDDA();
+            IVistaDBEngine eng = VistaDBEngine.Connections.OpenDDA();
 
             eng.PackDatabase(fileName, password, false, null);
             eng = null;

@@ -252,8 +252,7 @@ namespace VistaDBReader
         /// <returns></returns>
         private TableStructure GetTableStructure(string tableName)
         {
-            IVistaDBTableSchema tbl = null;
-            tbl = _db.TableSchema(tableName);
+            IVistaDBTableSchema tbl = _db.TableSchema(tableName);
 
             // Количество колонок в таблице
             int colcount = tbl.ColumnCount;
